@@ -20,8 +20,8 @@ namespace TitloviTest
     public partial class MainWindow : Window
     {
         #region Deklaracije
-        private static string APIurl = "http://api.titlovi.com/xml_get_api.ashx";
-        private static string downloadLink = "http://titlovi.com/downloads/default.ashx?type=1&mediaid=";
+        private static string APIurl = System.Configuration.ConfigurationManager.AppSettings["APIurl"] ?? "http://api.titlovi.com/xml_get_api.ashx";
+        private static string downloadLink = System.Configuration.ConfigurationManager.AppSettings["downloadLink"] ?? "http://titlovi.com/downloads/default.ashx?type=1&mediaid=";
 
         private bool btnKliknut = false;
 
