@@ -57,7 +57,7 @@ namespace TitloviTest
     {
       BrowseCallbackProc callback = OnBrowseEvent;
       BROWSEINFO info = new BROWSEINFO();
-      info.hwndOwner = owner == null ? IntPtr.Zero : new WindowInteropHelper(owner).Handle;
+      info.hwndOwner = new WindowInteropHelper(owner).Handle;
       info.pszDisplayName = new string('\0', MAX_PATH);
       info.lpszTitle = Title;
       info.ulFlags = BIF_RETURNONLYFSDIRS | BIF_NEWDIALOGSTYLE;
