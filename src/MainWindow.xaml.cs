@@ -39,7 +39,10 @@ namespace TitloviTest
             get
             {
                 if (_winObavijest == null)
+                {
                     _winObavijest = new winObavijest();
+                    _winObavijest.Closed += delegate { _winObavijest = null; };
+                }
 
                 return _winObavijest;
             }
@@ -119,6 +122,7 @@ namespace TitloviTest
             catch (Exception)
             {
                 System.Windows.Forms.MessageBox.Show("Error 101:\nUnable to open WebRequest.");
+                return;
             }
 
             try
@@ -166,7 +170,17 @@ namespace TitloviTest
             dtblRezultati.Columns.Add("Ocjena", typeof(BitmapSource));
             dtblRezultati.Columns.Add(new DataColumn("BrojDownloada", typeof(int)));
 
-            XElement xmlElement = XElement.Load(reader);
+            XElement xmlElement;
+            try
+            {
+                xmlElement = XElement.Load(reader);
+            }
+            catch (Exception)
+            {
+                reader.Close();
+                httpResponse.Close();
+                throw;
+            }
 
             foreach (XElement depData in xmlElement.Descendants("subtitle"))
             {
@@ -278,6 +292,8 @@ namespace TitloviTest
                 catch (Exception ex)
                 {
                     System.Windows.Forms.MessageBox.Show(ex.ToString());
+                    reader.Close();
+                    httpResponse.Close();
                     return;
                 }
             }
@@ -365,7 +381,7 @@ namespace TitloviTest
                         xmlSettings.Load(path);
                         foreach (XmlNode xmlNode in xmlSettings.SelectNodes("/Settings"))
                         {
-                            _folder = xmlNode["DefaultDownloadFolder"].InnerText;
+                            _folder = xmlNode["DefaultDownloadFolder"]?.InnerText ?? "";
                         }
 
                         if (_folder != "")
@@ -441,9 +457,9 @@ namespace TitloviTest
                 }
                 finally
                 {
-                    streamResponse.Close();
-                    response.Close();
-                    memStream.Close();
+                    streamResponse?.Close();
+                    response?.Close();
+                    memStream?.Close();
                 }
             }
         }

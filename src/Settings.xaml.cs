@@ -1,8 +1,8 @@
 /*
  * Loads and saves the default download folder kept in TitloviSettings.xml in the program's base
  * directory. The constructor fills the text box from that file, browsing can replace the text, and
- * Apply writes the text back to the same file. Apply never creates the file; it only updates an
- * existing DefaultDownloadFolder element.
+ * Apply writes the text back to the same file. Apply never creates the file; it updates the
+ * DefaultDownloadFolder element, adding it when the file has none.
  */
 namespace TitloviTest
 {
@@ -51,7 +51,7 @@ namespace TitloviTest
         // when the root is named Settings.
         foreach (XmlNode xmlNode in nodeList)
         {
-          defaultDownloadFolder=xmlNode["DefaultDownloadFolder"].InnerText;
+          defaultDownloadFolder=xmlNode["DefaultDownloadFolder"]?.InnerText ?? string.Empty;
         }
 
         // Both branches end with the text box holding the stored string, with empty text when no
@@ -101,7 +101,11 @@ namespace TitloviTest
         XmlNode rootNode = xmlDoc.SelectSingleNode("Settings");
 
         // Only direct children named DefaultDownloadFolder are updated, so a file without that
-        // element is saved unchanged.
+        // element gets one first.
+        if (rootNode["DefaultDownloadFolder"] == null)
+        {
+          rootNode.AppendChild(xmlDoc.CreateElement("DefaultDownloadFolder"));
+        }
         foreach (XmlNode node1 in rootNode)
         {
           if (node1.Name=="DefaultDownloadFolder")
