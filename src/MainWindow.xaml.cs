@@ -344,7 +344,6 @@ namespace TitloviTest
 
                 if (downloadedData != null && downloadedData.Length > 0)
                 {
-                    int numOfChars = url.Length;
                     string fileName = collect.Get("Content-Disposition");
                     string mimeType = collect.Get("Content-Type");
 
@@ -378,7 +377,6 @@ namespace TitloviTest
                         xmlSettings.Load(path);
                         string _folder = "";
 
-                        xmlSettings.Load(path);
                         foreach (XmlNode xmlNode in xmlSettings.SelectNodes("/Settings"))
                         {
                             _folder = xmlNode["DefaultDownloadFolder"]?.InnerText ?? "";
@@ -435,7 +433,6 @@ namespace TitloviTest
 
                     byte[] buffer = new byte[1024];
 
-                    int totalDownloadSize = (int)response.ContentLength;
                     memStream = new System.IO.MemoryStream();
 
                     while (true)
@@ -469,7 +466,7 @@ namespace TitloviTest
             if (e.Key != Key.Return)
                 return;
 
-            btnPretrazi_Click(this, EventArgs.Empty as RoutedEventArgs);
+            btnPretrazi_Click(this, null);
 
             if (!btnKliknut)
             {
