@@ -182,67 +182,67 @@ namespace TitloviTest
                 throw;
             }
 
-            foreach (XElement depData in xmlElement.Descendants("subtitle"))
+            foreach (XElement subtitle in xmlElement.Descendants("subtitle"))
             {
                 try
                 {
-                    DataRow depDataRow = dtblRezultati.NewRow();
+                    DataRow subtitleRow = dtblRezultati.NewRow();
 
-                    if (depData.Element("TVShow") != null)
+                    if (subtitle.Element("TVShow") != null)
                     {
-                        XElement tvStart = depData.Descendants("TVShow").First();
-                        XElement tvEnd = depData.Descendants("TVShow").Last();
+                        XElement tvStart = subtitle.Descendants("TVShow").First();
+                        XElement tvEnd = subtitle.Descendants("TVShow").Last();
                         if (tvStart.Element("season") != null && tvEnd.Element("episode") != null)
                         {
-                            depDataRow["Naziv"] = depData.Element("title").Value + "\tSeason " + tvStart.Element("season").Value + " Episode " + tvEnd.Element("episode").Value;
+                            subtitleRow["Naziv"] = subtitle.Element("title").Value + "\tSeason " + tvStart.Element("season").Value + " Episode " + tvEnd.Element("episode").Value;
                         }
                         else if (tvStart.Element("season") != null && tvEnd.Element("episode") == null)
                         {
-                            depDataRow["Naziv"] = depData.Element("title").Value + "\tSeason " + tvStart.Element("season").Value + " All Season Episodes";
+                            subtitleRow["Naziv"] = subtitle.Element("title").Value + "\tSeason " + tvStart.Element("season").Value + " All Season Episodes";
                         }
                         else
                         {
-                            depDataRow["Naziv"] = depData.Element("title").Value;
+                            subtitleRow["Naziv"] = subtitle.Element("title").Value;
                         }
                     }
                     else
                     {
-                        depDataRow["Naziv"] = depData.Element("title").Value;
+                        subtitleRow["Naziv"] = subtitle.Element("title").Value;
                     }
 
-                    switch (depData.Element("language").Value)
+                    switch (subtitle.Element("language").Value)
                     {
-                        case "hr": depDataRow["Jezik"] = new BitmapImage(new Uri(AppDomain.CurrentDomain.BaseDirectory + @"\Slike\hr.png", UriKind.RelativeOrAbsolute)); break;
-                        case "rs": depDataRow["Jezik"] = new BitmapImage(new Uri(AppDomain.CurrentDomain.BaseDirectory + @"\Slike\rs.png", UriKind.RelativeOrAbsolute)); break;
-                        case "ba": depDataRow["Jezik"] = new BitmapImage(new Uri(AppDomain.CurrentDomain.BaseDirectory + @"\Slike\ba.png", UriKind.RelativeOrAbsolute)); break;
-                        case "mk": depDataRow["Jezik"] = new BitmapImage(new Uri(AppDomain.CurrentDomain.BaseDirectory + @"\Slike\mk.png", UriKind.RelativeOrAbsolute)); break;
-                        case "si": depDataRow["Jezik"] = new BitmapImage(new Uri(AppDomain.CurrentDomain.BaseDirectory + @"\Slike\si.png", UriKind.RelativeOrAbsolute)); break;
-                        case "en": depDataRow["Jezik"] = new BitmapImage(new Uri(AppDomain.CurrentDomain.BaseDirectory + @"\Slike\us.png", UriKind.RelativeOrAbsolute)); break;
-                        case "sr": depDataRow["Jezik"] = new BitmapImage(new Uri(AppDomain.CurrentDomain.BaseDirectory + @"\Slike\rs.png", UriKind.RelativeOrAbsolute)); break;
+                        case "hr": subtitleRow["Jezik"] = new BitmapImage(new Uri(AppDomain.CurrentDomain.BaseDirectory + @"\Slike\hr.png", UriKind.RelativeOrAbsolute)); break;
+                        case "rs": subtitleRow["Jezik"] = new BitmapImage(new Uri(AppDomain.CurrentDomain.BaseDirectory + @"\Slike\rs.png", UriKind.RelativeOrAbsolute)); break;
+                        case "ba": subtitleRow["Jezik"] = new BitmapImage(new Uri(AppDomain.CurrentDomain.BaseDirectory + @"\Slike\ba.png", UriKind.RelativeOrAbsolute)); break;
+                        case "mk": subtitleRow["Jezik"] = new BitmapImage(new Uri(AppDomain.CurrentDomain.BaseDirectory + @"\Slike\mk.png", UriKind.RelativeOrAbsolute)); break;
+                        case "si": subtitleRow["Jezik"] = new BitmapImage(new Uri(AppDomain.CurrentDomain.BaseDirectory + @"\Slike\si.png", UriKind.RelativeOrAbsolute)); break;
+                        case "en": subtitleRow["Jezik"] = new BitmapImage(new Uri(AppDomain.CurrentDomain.BaseDirectory + @"\Slike\us.png", UriKind.RelativeOrAbsolute)); break;
+                        case "sr": subtitleRow["Jezik"] = new BitmapImage(new Uri(AppDomain.CurrentDomain.BaseDirectory + @"\Slike\rs.png", UriKind.RelativeOrAbsolute)); break;
                     }
 
-                    if (depData.Element("year") != null)
+                    if (subtitle.Element("year") != null)
                     {
-                        depDataRow["Godina"] = depData.Element("year").Value;
+                        subtitleRow["Godina"] = subtitle.Element("year").Value;
                     }
                     else
                     {
-                        depDataRow["Godina"] = "NaN";
+                        subtitleRow["Godina"] = "NaN";
                     }
 
-                    if (depData.Element("release") != null)
+                    if (subtitle.Element("release") != null)
                     {
-                        depDataRow["Release"] = depData.Element("release").Value;
+                        subtitleRow["Release"] = subtitle.Element("release").Value;
                     }
                     else
                     {
-                        depDataRow["Release"] = "NaN";
+                        subtitleRow["Release"] = "NaN";
                     }
 
 
-                    XElement urls = depData.Descendants("urls").First();
+                    XElement urls = subtitle.Descendants("urls").First();
 
-                    depDataRow["DownloadBrowser"] = urls.Element("url").Value;
+                    subtitleRow["DownloadBrowser"] = urls.Element("url").Value;
                     
                     string downloadLinkBezimena = urls.Element("url").Value;
                     string downloadNumber = "";
@@ -257,37 +257,37 @@ namespace TitloviTest
                                 break;
                         }
                     }
-                    depDataRow["Download"] = downloadLink + downloadNumber;
+                    subtitleRow["Download"] = downloadLink + downloadNumber;
 
 
-                    XElement rating = depData.Descendants("rating").Last();
+                    XElement rating = subtitle.Descendants("rating").Last();
 
                     if (double.Parse(rating.Element("score").Value) == 0)
-                        depDataRow["Ocjena"] = new BitmapImage(new Uri(AppDomain.CurrentDomain.BaseDirectory + @"\Slike\zvjezdice0.png", UriKind.RelativeOrAbsolute));
+                        subtitleRow["Ocjena"] = new BitmapImage(new Uri(AppDomain.CurrentDomain.BaseDirectory + @"\Slike\zvjezdice0.png", UriKind.RelativeOrAbsolute));
 
                     if (double.Parse(rating.Element("score").Value, System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.NumberFormatInfo.InvariantInfo) > 0 &&
                         double.Parse(rating.Element("score").Value, System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.NumberFormatInfo.InvariantInfo) < 1.5)
-                        depDataRow["Ocjena"] = new BitmapImage(new Uri(AppDomain.CurrentDomain.BaseDirectory + @"\Slike\zvjezdice1.png", UriKind.RelativeOrAbsolute));
+                        subtitleRow["Ocjena"] = new BitmapImage(new Uri(AppDomain.CurrentDomain.BaseDirectory + @"\Slike\zvjezdice1.png", UriKind.RelativeOrAbsolute));
 
                     if (double.Parse(rating.Element("score").Value, System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.NumberFormatInfo.InvariantInfo) >= 1.5 &&
                         double.Parse(rating.Element("score").Value, System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.NumberFormatInfo.InvariantInfo) < 2.5)
-                        depDataRow["Ocjena"] = new BitmapImage(new Uri(AppDomain.CurrentDomain.BaseDirectory + @"\Slike\zvjezdice2.png", UriKind.RelativeOrAbsolute));
+                        subtitleRow["Ocjena"] = new BitmapImage(new Uri(AppDomain.CurrentDomain.BaseDirectory + @"\Slike\zvjezdice2.png", UriKind.RelativeOrAbsolute));
 
                     if (double.Parse(rating.Element("score").Value, System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.NumberFormatInfo.InvariantInfo) >= 2.5 &&
                         double.Parse(rating.Element("score").Value, System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.NumberFormatInfo.InvariantInfo) < 3.5)
-                        depDataRow["Ocjena"] = new BitmapImage(new Uri(AppDomain.CurrentDomain.BaseDirectory + @"\Slike\zvjezdice3.png", UriKind.RelativeOrAbsolute));
+                        subtitleRow["Ocjena"] = new BitmapImage(new Uri(AppDomain.CurrentDomain.BaseDirectory + @"\Slike\zvjezdice3.png", UriKind.RelativeOrAbsolute));
 
                     if (double.Parse(rating.Element("score").Value, System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.NumberFormatInfo.InvariantInfo) >= 3.5 &&
                         double.Parse(rating.Element("score").Value, System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.NumberFormatInfo.InvariantInfo) < 4.5)
-                        depDataRow["Ocjena"] = new BitmapImage(new Uri(AppDomain.CurrentDomain.BaseDirectory + @"\Slike\zvjezdice4.png", UriKind.RelativeOrAbsolute));
+                        subtitleRow["Ocjena"] = new BitmapImage(new Uri(AppDomain.CurrentDomain.BaseDirectory + @"\Slike\zvjezdice4.png", UriKind.RelativeOrAbsolute));
 
                     if (double.Parse(rating.Element("score").Value, System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.NumberFormatInfo.InvariantInfo) >= 4.5 &&
                         double.Parse(rating.Element("score").Value, System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.NumberFormatInfo.InvariantInfo) <= 5)
-                        depDataRow["Ocjena"] = new BitmapImage(new Uri(AppDomain.CurrentDomain.BaseDirectory + @"\Slike\zvjezdice5.png", UriKind.RelativeOrAbsolute));
+                        subtitleRow["Ocjena"] = new BitmapImage(new Uri(AppDomain.CurrentDomain.BaseDirectory + @"\Slike\zvjezdice5.png", UriKind.RelativeOrAbsolute));
 
-                    depDataRow["BrojDownloada"] = depData.Element("downloads").Value;
+                    subtitleRow["BrojDownloada"] = subtitle.Element("downloads").Value;
 
-                    dtblRezultati.Rows.Add(depDataRow);
+                    dtblRezultati.Rows.Add(subtitleRow);
                 }
                 catch (Exception ex)
                 {
