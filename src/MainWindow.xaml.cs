@@ -31,7 +31,7 @@ namespace TitloviTest
         private MemoryStream memStream;
         private byte[] downloadedData;
         private Microsoft.Win32.SaveFileDialog dlg = new Microsoft.Win32.SaveFileDialog();
-        private WebHeaderCollection collect;
+        private WebHeaderCollection responseHeaders;
 
         private winObavijest _winObavijest;
         public winObavijest winObavijest
@@ -344,8 +344,8 @@ namespace TitloviTest
 
                 if (downloadedData != null && downloadedData.Length > 0)
                 {
-                    string fileName = collect.Get("Content-Disposition");
-                    string mimeType = collect.Get("Content-Type");
+                    string fileName = responseHeaders.Get("Content-Disposition");
+                    string mimeType = responseHeaders.Get("Content-Type");
 
                     fileName = fileName.Substring(21);
 
@@ -361,11 +361,11 @@ namespace TitloviTest
                     }
                     else
                     {
-                        int a = fileName.LastIndexOf('.');
-                        string sub = fileName.Substring(a);
+                        int dotIndex = fileName.LastIndexOf('.');
+                        string extension = fileName.Substring(dotIndex);
 
-                        dlg.DefaultExt = sub;
-                        dlg.Filter = "Subtitle file (" + sub + ")|*" + sub;
+                        dlg.DefaultExt = extension;
+                        dlg.Filter = "Subtitle file (" + extension + ")|*" + extension;
                     }
                     dlg.FileName = fileName;
 
@@ -375,16 +375,16 @@ namespace TitloviTest
                     if (File.Exists(path))
                     {
                         xmlSettings.Load(path);
-                        string _folder = "";
+                        string folder = "";
 
                         foreach (XmlNode xmlNode in xmlSettings.SelectNodes("/Settings"))
                         {
-                            _folder = xmlNode["DefaultDownloadFolder"]?.InnerText ?? "";
+                            folder = xmlNode["DefaultDownloadFolder"]?.InnerText ?? "";
                         }
 
-                        if (_folder != "")
+                        if (folder != "")
                         {
-                            dlg.InitialDirectory = _folder;
+                            dlg.InitialDirectory = folder;
                         }
                         else
                         {
@@ -446,7 +446,7 @@ namespace TitloviTest
                     }
 
                     downloadedData = memStream.ToArray();
-                    collect = response.Headers;
+                    responseHeaders = response.Headers;
                 }
                 catch (Exception)
                 {

@@ -106,12 +106,12 @@ namespace TitloviTest
         {
           rootNode.AppendChild(xmlDoc.CreateElement("DefaultDownloadFolder"));
         }
-        foreach (XmlNode node1 in rootNode)
+        foreach (XmlNode node in rootNode)
         {
-          if (node1.Name=="DefaultDownloadFolder")
+          if (node.Name=="DefaultDownloadFolder")
           {
             //Modify it to new value
-            node1.InnerText = this.txtPath.Text;
+            node.InnerText = this.txtPath.Text;
           }
 
         }
